@@ -1,0 +1,6 @@
+namespace lib.csp
+{
+    public class CSPConstants
+    {
+    }
+}
