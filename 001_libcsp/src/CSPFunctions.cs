@@ -37,7 +37,7 @@ namespace lib.csp
             }
             finally
             {
-                //nothing to clear
+                rsaProvider?.Dispose();
             }
 
             return result;
@@ -76,7 +76,7 @@ namespace lib.csp
             }
             finally
             {
-                //nothing to clear
+                rsaProvider?.Dispose();
             }
             return result;
         }
@@ -105,6 +105,10 @@ namespace lib.csp
             catch (Exception ex)
             {
                 throw new ApplicationException("Exception VerySign! More info: " + ex.Message);
+            }
+            finally
+            {
+                rsaProvider?.Dispose();
             }
 
             return result;
@@ -149,7 +153,7 @@ namespace lib.csp
             }
             finally
             {
-                //nothing to clear
+                rsaProvider?.Dispose();
             }
 
             return result;
@@ -190,7 +194,7 @@ namespace lib.csp
             }
             finally
             {
-                //nothing to clear
+                rsaProvider?.Dispose();
             }
             return result;
         }
