@@ -66,8 +66,7 @@ namespace lib.csp
                 originalData = Encoding.UTF8.GetBytes(a_data2bSigned);
                 signedBytes = rsaProvider.SignData(originalData, new SHA1CryptoServiceProvider());
 
-                string strsignedBytes = Convert.ToBase64String(signedBytes);
-                result = strsignedBytes;
+                result = Convert.ToBase64String(signedBytes);
 
             }
             catch (Exception ex)
@@ -201,7 +200,6 @@ namespace lib.csp
 
         public static string EncryptStringWithTimeAndSign(string a_prikey, string a_string)
         {
-            var encrypted = "";
             DateTime dt1970 = new DateTime(1970, 1, 1);
             string salt = "<AES_KEY_SALT>";
 
@@ -247,9 +245,7 @@ namespace lib.csp
                 var base64enrypt = Convert.ToBase64String(encryptedByte);
                 var signature = Sign(a_prikey, base64enrypt);
 
-                encrypted = base64enrypt + "|" + signature;
-
-                return encrypted;
+                return base64enrypt + "|" + signature;
 
             }
             catch (Exception ex)
