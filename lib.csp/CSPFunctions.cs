@@ -242,10 +242,10 @@ namespace lib.csp
                     }
                 }
 
-                var base64enrypt = Convert.ToBase64String(encryptedByte);
-                var signature = Sign(a_prikey, base64enrypt);
+                var base64Encrypted = Convert.ToBase64String(encryptedByte);
+                var signature = Sign(a_prikey, base64Encrypted);
 
-                return base64enrypt + "|" + signature;
+                return base64Encrypted + "|" + signature;
 
             }
             catch (Exception ex)
@@ -264,7 +264,7 @@ namespace lib.csp
             DateTime result = DateTime.MinValue;
             DateTime dt1970 = new DateTime(1970, 1, 1);
             string salt = "<AES_KEY_SALT>";
-            byte[] dectoText = null;
+            byte[] decryptedBytes = null;
             try
             {
                 var encryptedBytes = Convert.FromBase64String(a_encrypted);
@@ -294,19 +294,19 @@ namespace lib.csp
                             cs.Write(encryptedBytes, 0, encryptedBytes.Length);
                             cs.Close();
                         }
-                        dectoText = ms.ToArray();
+                        decryptedBytes = ms.ToArray();
 
                     }
                 }
 
-                if(dectoText != null)
+                if(decryptedBytes != null)
                 {
-                    Int64 mili = BitConverter.ToInt64(dectoText, 0);
+                    Int64 millis = BitConverter.ToInt64(decryptedBytes, 0);
 
-                    string dectostring = Encoding.UTF8.GetString(dectoText, 8, dectoText.Length - 8);
+                    string decryptedString = Encoding.UTF8.GetString(decryptedBytes, 8, decryptedBytes.Length - 8);
 
-                    if(dectostring == a_string)
-                        result = dt1970.AddMilliseconds(mili);
+                    if(decryptedString == a_string)
+                        result = dt1970.AddMilliseconds(millis);
                 }
 
                 return result;
